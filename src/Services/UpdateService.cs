@@ -291,8 +291,8 @@ public class UpdateService
                 throw new HttpRequestException($"{(int)response.StatusCode} {response.ReasonPhrase} : {url}");
             }
 
-            await using var httpStream = await response.Content.ReadAsStreamAsync(ct);
-            await using var fileStream = new FileStream(
+            using var httpStream = await response.Content.ReadAsStreamAsync(ct);
+            using var fileStream = new FileStream(
                 tempFile,
                 FileMode.Create,
                 FileAccess.Write,

@@ -129,8 +129,7 @@ public sealed class DiscordPresenceService : IDisposable
 
     private static string WithoutScheme(string url)
     {
-        return url.Replace("https://", string.Empty, StringComparison.OrdinalIgnoreCase)
-            .Replace("http://", string.Empty, StringComparison.OrdinalIgnoreCase)
+        return System.Text.RegularExpressions.Regex.Replace(url, "https?://", string.Empty, System.Text.RegularExpressions.RegexOptions.IgnoreCase)
             .TrimEnd('/');
     }
 

@@ -6,7 +6,7 @@ public static class HashService
 {
     public static async Task<string> ComputeSha256Async(string path, CancellationToken ct)
     {
-        await using var stream = File.OpenRead(path);
+        using var stream = File.OpenRead(path);
         var hash = await SHA256.HashDataAsync(stream, ct);
         return Convert.ToHexString(hash).ToLowerInvariant();
     }
