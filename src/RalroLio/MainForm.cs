@@ -349,7 +349,7 @@ public class MainForm : Form
 
     private void AttachDragToContent(Control control)
     {
-        if (control is not Button and not PictureBox)
+        if (control is not Button and not PictureBox && !(control is Panel && control.Cursor == Cursors.Hand))
             control.MouseDown += Draggable_MouseDown;
         foreach (Control child in control.Controls)
             AttachDragToContent(child);

@@ -1,5 +1,6 @@
 using System.Buffers.Binary;
 using System.IO.Pipes;
+using System.Reflection;
 using System.Text;
 using System.Text.Json;
 using RalroLio.Services;
@@ -98,6 +99,17 @@ public class LauncherTests
         Assert.Equal(new Size(1120, 680), form.ClientSize);
         Assert.NotNull(form.Icon);
         Assert.Contains(AllControls(form), control => control.Text == LocalizationService.Get("Ready"));
+    }
+
+    [Fact]
+    public void A_press_on_a_news_card_leaves_its_click_to_open_the_news()
+    {
+        using var form = new MainForm();
+        var card = AllControls(form).OfType<Panel>().First(panel => panel.Cursor == Cursors.Hand && panel.Controls.OfType<Label>().Any());
+        var onMouseDown = typeof(Control).GetMethod("OnMouseDown", BindingFlags.Instance | BindingFlags.NonPublic)!;
+
+        // Here mono lacks user32's ReleaseCapture, so a press that starts the window drag throws.
+        Assert.Null(Record.Exception(() => onMouseDown.Invoke(card, [new MouseEventArgs(MouseButtons.Left, 1, 20, 100, 0)])));
     }
 
     private static IEnumerable<Control> AllControls(Control parent) =>
