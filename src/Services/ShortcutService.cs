@@ -19,14 +19,14 @@ public static class ShortcutService
 
             var desktop = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
             shortcutPath = Path.Combine(desktop, "RalroLio.lnk");
-            var comProgId = Type.GetTypeFromProgID("WScript.Shell");
-            if (comProgId is null)
+            var shellType = Type.GetTypeFromProgID("WScript.Shell");
+            if (shellType is null)
             {
                 return false;
             }
 
-            var shell = Activator.CreateInstance(comProgId);
-            var shortcut = comProgId.InvokeMember(
+            var shell = Activator.CreateInstance(shellType);
+            var shortcut = shellType.InvokeMember(
                 "CreateShortcut",
                 System.Reflection.BindingFlags.InvokeMethod,
                 null,
