@@ -357,7 +357,7 @@ public class MainForm : Form
 
     private Label CreateWindowControlLabel(string text, Point location)
     {
-        var label = new Label
+        return new Label
         {
             Text = text,
             ForeColor = Color.White,
@@ -368,7 +368,6 @@ public class MainForm : Form
             Location = location,
             Cursor = Cursors.Hand
         };
-        return label;
     }
 
     private Panel CreateCircleIconButton(string imageFileName, Point location, EventHandler onClick)
