@@ -678,7 +678,7 @@ public class MainForm : Form
         _backgroundFrames = LoadBackgroundFrames();
         if (_backgroundFrames.Length == 0)
             return;
-        _backgroundTimer = new Timer { Interval = 83 };
+        _backgroundTimer = new Timer { Interval = 1000 / BackgroundFps };
         _backgroundTimer.Tick += (_, _) => ShowNextBackgroundFrame();
         _backgroundTimer.Start();
     }
